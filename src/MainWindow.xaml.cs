@@ -60,6 +60,12 @@ namespace AntiRTA
                 URL = cliURL;
             }
 
+            string serverParams = getServerParams();
+            if (serverParams != null)
+            {
+                isSameVersion = version.Equals((string)Newtonsoft.Json.Linq.JObject.Parse(serverParams)["version"]);
+            }
+
             if (isSameVersion)
             {
                 // A foreground thread with an endless loop. It keeps the process alive until
