@@ -116,7 +116,7 @@ namespace AntiRTA
             // Retries until the server answers. Each attempt is bounded by the request timeout set
             // in sendStatus, so one failed round takes at most about Frequency ms before it tries
             // again.
-            for (bool done = false; !done; done = sendStatus(!isCheating))
+            for (bool done = false; !done; done = sendStatus(isCheating))
                 ;
             timer.Stop();
 
